@@ -57,8 +57,7 @@ namespace Draco.GUI
                 set
                 {
                     // Setting null when already detached is a no-op; setting null while attached
-                    // only unhooks, and the attach step below then throws on the null remote,
-                    // which the catch rethrows to the caller.
+                    // only unhooks.
                     if (value == null && this._remote == null)
                         return;
 
@@ -76,6 +75,8 @@ namespace Draco.GUI
                     }
 
                     this._remote = value;
+                    if (value == null)
+                        return;
 
                     try
                     {
@@ -254,8 +255,10 @@ namespace Draco.GUI
                 this.monitor.Remote = (IDracoRemote)remote;
                 this.currentState.remote = (IDracoRemote)remote;
 
-                //if this doesn't throw then the server is up
+                //if the update recorded no error then the server is up
                 this.SafeUpdateStatus();
+                if (this.currentState.isError)
+                    throw new Exception(this.currentState.errorMessage);
                 this.ClearError();
 
                 //the server is up, update

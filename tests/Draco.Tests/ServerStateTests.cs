@@ -77,6 +77,15 @@ namespace Draco.Tests
         }
 
         [Fact]
+        public void FailedStatusQueryKeepsError()
+        {
+            this.server = new FailingServer();
+            ServerState.ServerStateInfo info = this.Start().CurrentState;
+            Assert.True(info.isError);
+            Assert.EndsWith("Error while updating server status: No builds", info.errorMessage);
+        }
+
+        [Fact]
         public void BuildStatusEventUpdatesState()
         {
             ServerState state = this.Start();
@@ -159,6 +168,22 @@ namespace Draco.Tests
                 {
                     Thread.Sleep(100);
                 }
+            }
+        }
+
+        /// <summary>
+        /// The stand-in, but it can't list its builds.
+        /// </summary>
+        private class FailingServer : RemoteServer, IDracoRemote
+        {
+            public FailingServer()
+                : base(new string[0])
+            {
+            }
+
+            public new string[] GetAvailableBuilds()
+            {
+                throw new InvalidOperationException("No builds");
             }
         }
     }
