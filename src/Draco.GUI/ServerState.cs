@@ -116,12 +116,12 @@ namespace Draco.GUI
             this.CheckServer(null);
 
             //create a new timer to periodically check the server
-            TimeSpan tis = TimeSpan.FromSeconds(10.0);
+            TimeSpan interval = TimeSpan.FromSeconds(10.0);
             // The timer callback and ForceConnectionValidation can overlap; the lock in
             // CheckServer serialises them, so one check may wait up to ten seconds for another's
             // ping.
             this.timer = new Timer(
-                new TimerCallback(this.CheckServer), null, tis, tis);
+                new TimerCallback(this.CheckServer), null, interval, interval);
         }
 
         public ServerStateInfo CurrentState
