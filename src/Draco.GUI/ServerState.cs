@@ -251,9 +251,9 @@ namespace Draco.GUI
                 // Cleared first so that, if fetching the proxy fails, the state no longer holds a
                 // proxy.
                 this.currentState.remote = null;
-                object remote = RemotingHelper.GetObject(typeof(IDracoRemote));
-                this.monitor.Remote = (IDracoRemote)remote;
-                this.currentState.remote = (IDracoRemote)remote;
+                IDracoRemote remote = (IDracoRemote)RemotingHelper.GetObject(typeof(IDracoRemote));
+                this.monitor.Remote = remote;
+                this.currentState.remote = remote;
 
                 //if the update recorded no error then the server is up
                 this.SafeUpdateStatus();
