@@ -317,7 +317,7 @@ namespace Draco.GUI
             catch (Exception e)
             {
                 // Re-taken here because the lock was released above; if the failure came after
-                // Monitor.Enter at 283, the finally block takes it again on top of whatever this
+                // the Monitor.Enter above, the finally block takes it again on top of whatever this
                 // thread still holds.
                 lock (this.currentStateLock)
                 {
